@@ -1,5 +1,4 @@
 using Sytazo.IO;
-using dotnetCampus.Ipc;
 using dotnetCampus.Ipc.Context;
 using dotnetCampus.Ipc.Messages;
 using dotnetCampus.Ipc.Pipes;
@@ -112,7 +111,6 @@ public class TrtcScreenLiveIpcProvider
 
     private void ClientPeer_MessageReceived(object? sender, IPeerMessageArgs e)
     {
-        _ = (IPeerProxy)sender!;
         Log.Info("[IpcMessageReceive] " + e.Message.Tag);
         if (TrtcIpcModel.TryDeserialize(e.Message, out var trtcIpcModel))
         {

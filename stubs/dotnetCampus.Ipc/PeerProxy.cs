@@ -39,7 +39,7 @@ internal record PeerMessageArgs(IpcMessage Message) : IPeerMessageArgs;
 internal record IpcRequestContext(IpcMessage IpcBufferMessage) : IIpcRequestContext;
 
 public class PeerProxy(string peerName, Stream stream, DelegateIpcRequestHandler? requestHandler,
-    Func<Task<Stream>>? reconnect) : IPeerProxy
+    Func<Task<Stream>>? reconnect)
 {
     private readonly ConcurrentDictionary<int, TaskCompletionSource<IpcMessage>> _pendingResponses = new();
     private readonly Lock _writeLock = new();
