@@ -49,8 +49,7 @@ public class TrtcScreenLiveProvider : IDisposable
         EnterRoom(ref enterRoomParams);
         SetScreenCaptureParams(startArgument.CaptureRect);
         // A fresh VideoEncodeParam means 20 fps at 1500 kbps with a zero minimum bitrate.
-        var videoEncodeParam = new VideoEncodeParam();
-        StartPublishingScreenCapture(startArgument.StreamId, videoEncodeParam);
+        StartPublishingScreenCapture(startArgument.StreamId, new VideoEncodeParam());
     }
 
     public void StopScreenPublish()
@@ -268,8 +267,7 @@ public class TrtcScreenLiveProvider : IDisposable
         {
             using var dm = _trtcCloud.getDeviceManager();
             // 200 is the interval the SDK uses for volume peek reports during the mic test.
-            var result = dm.startMicDeviceTest(200) == 0;
-            return result;
+            return dm.startMicDeviceTest(200) == 0;
         });
     }
 
@@ -281,8 +279,7 @@ public class TrtcScreenLiveProvider : IDisposable
         return Task.Run(() =>
         {
             using var dm = _trtcCloud.getDeviceManager();
-            var result = dm.stopMicDeviceTest() == 0;
-            return result;
+            return dm.stopMicDeviceTest() == 0;
         });
     }
 

@@ -71,11 +71,6 @@ public class TrtcScreenLiveIpcProvider
     /// </summary>
     private async Task<IIpcResponseMessage> IpcRequestHandler(IIpcRequestContext requestContext)
     {
-        if (TrtcIpcModel.TryDeserialize(requestContext.IpcBufferMessage, out var trtcIpcModel))
-        {
-            var messageId = trtcIpcModel.MessageId;
-        }
-
         TrtcIpcModel WorkForIpcAsync()
         {
             return new TrtcIpcModel("", null);
@@ -178,10 +173,7 @@ public class TrtcScreenLiveIpcProvider
                 {
                     var info = JsonConvert.DeserializeObject<MuteLocalAudioInfo>(trtcIpcModel.MessageBody.ToString()!);
                     if (info != null)
-                    {
-                        var mute = info.Mute;
-                        OnMuteLocalAudio?.Invoke(this, mute);
-                    }
+                        OnMuteLocalAudio?.Invoke(this, info.Mute);
                     else
                         Log.Error($"[MuteLocalAudio] 消息体解析失败 {trtcIpcModel.MessageBody}");
 
@@ -191,10 +183,7 @@ public class TrtcScreenLiveIpcProvider
                 {
                     var info = JsonConvert.DeserializeObject<MuteScreenCaptureInfo>(trtcIpcModel.MessageBody.ToString()!);
                     if (info != null)
-                    {
-                        var mute = info.Mute;
-                        OnMuteScreenCapture?.Invoke(this, mute);
-                    }
+                        OnMuteScreenCapture?.Invoke(this, info.Mute);
                     else
                         Log.Error($"[MuteScreenCapture] 消息体解析失败 {trtcIpcModel.MessageBody}");
 
