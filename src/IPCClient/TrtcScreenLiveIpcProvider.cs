@@ -71,12 +71,12 @@ public class TrtcScreenLiveIpcProvider
     /// </summary>
     private async Task<IIpcResponseMessage> IpcRequestHandler(IIpcRequestContext requestContext)
     {
-        TrtcIpcModel WorkForIpcAsync()
+        TrtcIpcModel WorkForIpc()
         {
             return new TrtcIpcModel("", null);
         }
 
-        return await Task.Run(WorkForIpcAsync);
+        return await Task.Run(WorkForIpc);
     }
 
     #region Message
